@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
-using BepInEx.Configuration;
 using DradaZa;
 using HarmonyLib;
 using UnityEngine;
@@ -18,7 +16,7 @@ namespace DradaZa.Tests;
 internal static class World
 {
 	internal static readonly Color PathPaint = new Color(1f, 0f, 0f);
-	private static readonly Dictionary<PropertyInfo, (object Entry, object Value)> s_defaults = new Dictionary<PropertyInfo, (object, object)>();
+	private static readonly Dictionary<object, object> s_defaults = new Dictionary<object, object>();
 	private static Plugin s_plugin;
 	internal static string LoadLog;
 	internal static Heightmap Ground;
@@ -38,8 +36,7 @@ internal static class World
 				LoadLog = log.ToString();
 				foreach (object entry in s_plugin.Config.Entries.Values)
 				{
-					PropertyInfo value = entry.GetType().GetProperty("Value");
-					s_defaults[value] = (entry, value.GetValue(entry));
+					s_defaults[entry] = Traverse.Create(entry).Property("Value").GetValue();
 				}
 			}
 			return s_plugin;
@@ -51,9 +48,9 @@ internal static class World
 	internal static Player NewPlayer()
 	{
 		_ = Plugin;
-		foreach (KeyValuePair<PropertyInfo, (object Entry, object Value)> setting in s_defaults)
+		foreach (KeyValuePair<object, object> setting in s_defaults)
 		{
-			setting.Key.SetValue(setting.Value.Entry, setting.Value.Value);
+			Traverse.Create(setting.Key).Property("Value").SetValue(setting.Value);
 		}
 		Input.keysHeld.Clear();
 		Input.keysDown.Clear();
@@ -93,9 +90,10 @@ internal static class World
 	{
 		for (int i = 0; i + 1 < points.Length; i++)
 		{
-			for (float t = 0f; t <= 1f; t += 0.1f)
+			Vector3 step = (points[i + 1] - points[i]).normalized * 0.5f;
+			for (Vector3 p = points[i]; Vector3.Distance(p, points[i + 1]) > 0.25f; p += step)
 			{
-				Ground.Paint(points[i] + (points[i + 1] - points[i]) * t, 1f, PathPaint);
+				Ground.Paint(p, 1f, PathPaint);
 			}
 		}
 	}
