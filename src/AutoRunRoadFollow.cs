@@ -203,8 +203,8 @@ internal static class AutoRunRoadFollow
 		// Ties resolve toward straight ahead, right before left at equal distance.
 		for (int offset = 0; offset <= center && preferred < 0; offset++)
 		{
-			if (s_scores[center - offset] == bestScore) { preferred = center - offset; }
-			else if (s_scores[center + offset] == bestScore) { preferred = center + offset; }
+			if (s_scores[center + offset] == bestScore) { preferred = center + offset; }
+			else if (s_scores[center - offset] == bestScore) { preferred = center - offset; }
 		}
 
 		// Re-center the winning direction on the surrounding run of equal best scores.

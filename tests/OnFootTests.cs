@@ -116,6 +116,17 @@ public class OnFootTests
 	}
 
 	[Fact]
+	public void AtAnEvenForkThePathToTheRightIsTaken()
+	{
+		Player player = World.NewPlayer();
+		World.PaintPath(new Vector3(-8f, 0f, 8f), Vector3.zero, new Vector3(8f, 0f, 8f));
+		Input.keysHeld.Add(KeyCode.LeftShift);
+		World.Frame(player, autoRun: true);
+		Frames(player, 0.5f);
+		Assert.True(LookYaw(player) > 5f);
+	}
+
+	[Fact]
 	public void FreeLookHoldsBodyAndMovementAndReturnsTheLookOnRelease()
 	{
 		Player player = World.NewPlayer();
