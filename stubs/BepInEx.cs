@@ -49,10 +49,6 @@ namespace BepInEx.Configuration
 
 		public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
 		{
-			if (Entries.TryGetValue((section, key), out object bound))
-			{
-				return (ConfigEntry<T>)bound;
-			}
 			ConfigEntry<T> entry = new ConfigEntry<T> { Value = defaultValue };
 			Entries[(section, key)] = entry;
 			return entry;

@@ -22,7 +22,7 @@ public class Character : MonoBehaviour
 	protected Vector3 m_lookDir = Vector3.forward;
 	protected Quaternion m_lookYaw = Quaternion.identity;
 	protected Vector3 m_moveDir;
-	private float m_lookTransitionTime;
+	protected float m_lookTransitionTime;
 
 	protected virtual void Awake()
 	{
@@ -71,11 +71,6 @@ public class Character : MonoBehaviour
 		m_lookDir = dir.normalized;
 		m_lookYaw = Quaternion.Euler(0f, Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg, 0f);
 		m_lookTransitionTime = transitionTime;
-	}
-
-	protected void UpdateLookTransition(float dt)
-	{
-		m_lookTransitionTime = Mathf.Max(0f, m_lookTransitionTime - dt);
 	}
 }
 
@@ -135,7 +130,7 @@ public class Player : Character
 	[MethodImpl(MethodImplOptions.NoInlining)]
 	public void Update()
 	{
-		UpdateLookTransition(Time.deltaTime);
+		m_lookTransitionTime = Mathf.Max(0f, m_lookTransitionTime - Time.deltaTime);
 	}
 
 	// A press of autoRun toggles auto run; moving, jumping or attacking ends it. Riding, the controls

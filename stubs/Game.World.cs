@@ -148,7 +148,7 @@ public class Tameable : MonoBehaviour
 	public string GetHoverName() { return GetComponent<Character>().GetHoverName(); }
 
 	// Toggles following the user: the user's name under ZDOVars.s_follow, or nothing.
-	public void Command(Player user, bool message = true)
+	public void Command(Player user, bool message)
 	{
 		ZDO zdo = GetComponent<ZNetView>().GetZDO();
 		zdo.Set(ZDOVars.s_follow, zdo.GetString(ZDOVars.s_follow) == user.GetPlayerName() ? "" : user.GetPlayerName());

@@ -33,7 +33,7 @@ namespace UnityEngine
 		}
 	}
 
-	public class AudioSource : Behaviour
+	public class AudioSource : Component
 	{
 		public AudioClip clip { get; set; }
 		public float volume { get; set; } = 1f;

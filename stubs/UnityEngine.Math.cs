@@ -64,7 +64,6 @@ public struct Vector3
 	public static bool operator !=(Vector3 a, Vector3 b) { return !(a == b); }
 	public override bool Equals(object other) { return other is Vector3 v && this == v; }
 	public override int GetHashCode() { return HashCode.Combine(x, y, z); }
-	public override string ToString() { return "(" + x.ToString("F2") + ", " + y.ToString("F2") + ", " + z.ToString("F2") + ")"; }
 }
 
 public struct Quaternion
