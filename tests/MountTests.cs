@@ -60,6 +60,17 @@ public class MountTests
 	}
 
 	[Fact]
+	public void MountingTheCalledMountEndsTheCall()
+	{
+		Player player = World.NewPlayer();
+		Character mount = World.NewMount("Lox", new Vector3(30f, 0f, 0f));
+		PressCallKey(player);
+		Ride(player, mount);
+		player.Update();
+		Assert.Equal("", Follows(mount));
+	}
+
+	[Fact]
 	public void NoMountNearbyWhenNoneInRangeIsFreeAndTheKeyIsRefusedRidingOrInAMenu()
 	{
 		Player player = World.NewPlayer();
