@@ -29,7 +29,7 @@ internal static class MountRoadFollow
 
 		if (autoRunPressed)
 		{
-			bool modifierHeld = Plugin.AutoRunFollowRoads.Value
+			bool modifierHeld = Plugin.EnhancedAutoRun.Value && Plugin.AutoRunFollowRoads.Value
 				&& SetControlsPatch.IsFollowRoadsModifierHeld();
 			// With stop-with-key on, pressing the follow combination again while following ends
 			// it; any other press sets following from the modifier.

@@ -155,7 +155,7 @@ public static class SetControlsPatch
 	{
 		bool autoRunPressed = autoRunButton && !s_lastAutoRunButton;
 		s_lastAutoRunButton = autoRunButton;
-		if (autoRunPressed) { s_followRoadsMode = Plugin.AutoRunFollowRoads.Value && IsFollowRoadsModifierHeld(); }
+		if (autoRunPressed) { s_followRoadsMode = Plugin.EnhancedAutoRun.Value && Plugin.AutoRunFollowRoads.Value && IsFollowRoadsModifierHeld(); }
 		// Leaving auto-run always ends road-follow mode, whatever pressed it.
 		if (!player.m_autoRun) { s_followRoadsMode = false; }
 	}

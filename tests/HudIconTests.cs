@@ -60,4 +60,14 @@ public class HudIconTests
 		Plugin.ShowAutoRunIcon.Value = false;
 		Assert.Equal(new[] { "En sendero" }, Shown().ConvertAll(e => e.m_name));
 	}
+
+	[Fact]
+	public void WithoutEnhancedAutoRunThePathCombinationShowsThePlainIcon()
+	{
+		Player player = PlayerBesideAPath();
+		Plugin.EnhancedAutoRun.Value = false;
+		Input.keysHeld.Add(KeyCode.LeftShift);
+		World.Frame(player, autoRun: true);
+		Assert.Equal("Auto Run", Shown()[0].m_name);
+	}
 }

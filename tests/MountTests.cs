@@ -112,6 +112,11 @@ public class MountTests
 
 		World.Frame(player, forward: -1f);
 		Assert.Equal((int)Sadle.Speed.Stop, saddle.m_rideSpeed);
+
+		Plugin.EnhancedAutoRun.Value = false;
+		Input.keysHeld.Add(KeyCode.LeftShift);
+		World.Frame(player, autoRun: true);
+		Assert.Equal(Sadle.Speed.Stop, World.Get<Sadle.Speed>(saddle, "m_speed"));
 	}
 
 	[Fact]
