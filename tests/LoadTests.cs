@@ -11,6 +11,7 @@ public class LoadTests
 	public void LoadingBindsEverySettingLogsAndPatchesTheGame()
 	{
 		Plugin plugin = World.Plugin;
+		World.NewPlayer(); // settings back at what loading bound, whichever test ran before
 
 		Assert.Equal(35, plugin.Config.Entries.Count);
 		Assert.Equal(7, plugin.Config.Entries.Keys.Select(k => k.Section).Distinct().Count());
