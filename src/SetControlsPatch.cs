@@ -203,7 +203,7 @@ public static class SetControlsPatch
 		if (s_waitingToResumeSprint && canSprint)
 		{
 			s_waitingToResumeSprint = false;
-			PlayerController pc = ((Component)player).GetComponent<PlayerController>();
+			PlayerController pc = player.GetComponent<PlayerController>();
 			if (pc != null)
 			{
 				// Both controller flags are set so the game treats sprint as pressed while stamina
