@@ -129,13 +129,13 @@ public static class SetControlsPatch
 		else { AutoRunRoadFollow.Reset(); }
 
 		bool freeLookActive = s_freeLooking || s_returningCamera;
-		Vector3 moveDirDir = freeLookActive ? s_frameDir : lookDir;
-		Vector3 moveDirRight = Vector3.Cross(Vector3.up, moveDirDir);
+		Vector3 moveForward = freeLookActive ? s_frameDir : lookDir;
+		Vector3 moveRight = Vector3.Cross(Vector3.up, moveForward);
 		if (applyConstraint)
 		{
 			// Sideways input bends the forward heading instead of strafing; a near-zero result
 			// keeps the game's move direction.
-			Vector3 steeredMoveDir = moveDirDir + (movedir.x * moveDirRight);
+			Vector3 steeredMoveDir = moveForward + (movedir.x * moveRight);
 			steeredMoveDir.y = 0f;
 			if (steeredMoveDir.magnitude > 0.1f)
 			{
@@ -147,7 +147,7 @@ public static class SetControlsPatch
 		{
 			// Free-look on foot without auto-run: movement stays relative to the held frame, not
 			// the camera.
-			MoveDirRef.Invoke(__instance) = (movedir.z * moveDirDir) + (movedir.x * moveDirRight);
+			MoveDirRef.Invoke(__instance) = (movedir.z * moveForward) + (movedir.x * moveRight);
 		}
 	}
 
@@ -240,9 +240,9 @@ public static class SetControlsPatch
 		{
 			s_freeLooking = false;
 			// A return time of zero or less snaps back and ends free-look at once.
-			float return_time = Mathf.Max(0f, Plugin.FreeLookReturnTime.Value);
-			s_returningCamera = return_time > 0f;
-			player.SetLookDir(s_frameDir, return_time);
+			float returnTime = Mathf.Max(0f, Plugin.FreeLookReturnTime.Value);
+			s_returningCamera = returnTime > 0f;
+			player.SetLookDir(s_frameDir, returnTime);
 		}
 		else if (s_returningCamera && LookTransitionTimeRef.Invoke(player) <= 0f)
 		{
