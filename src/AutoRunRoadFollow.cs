@@ -164,16 +164,16 @@ internal static class AutoRunRoadFollow
 		}
 		if (first == int.MaxValue) { return 0f; }
 
-		int end1 = first;
-		while (end1 > -halfSteps && PlayerCheckRunRoadPatch.IsHoePathAt(
-			probe + side * ((end1 - 1) * CenteringScanStep))) { end1--; }
-		int end2 = first;
-		while (end2 < halfSteps && PlayerCheckRunRoadPatch.IsHoePathAt(
-			probe + side * ((end2 + 1) * CenteringScanStep))) { end2++; }
+		int leftEnd = first;
+		while (leftEnd > -halfSteps && PlayerCheckRunRoadPatch.IsHoePathAt(
+			probe + side * ((leftEnd - 1) * CenteringScanStep))) { leftEnd--; }
+		int rightEnd = first;
+		while (rightEnd < halfSteps && PlayerCheckRunRoadPatch.IsHoePathAt(
+			probe + side * ((rightEnd + 1) * CenteringScanStep))) { rightEnd++; }
 
 		// Midpoint of the road span. Example: road from -2 to +4 steps gives 1 step, 0.5 m, about
 		// 4.8 degrees at 6 m.
-		float centerOffset = (end1 + end2) * 0.5f * CenteringScanStep;
+		float centerOffset = (leftEnd + rightEnd) * 0.5f * CenteringScanStep;
 		float correction = Mathf.Atan2(centerOffset, CenteringDistance) * Mathf.Rad2Deg;
 		return Mathf.Clamp(correction, -MaxCenteringAngle, MaxCenteringAngle);
 	}
