@@ -215,8 +215,8 @@ internal static class AutoRunRoadFollow
 
 		// A wide run of equal best scores aims at its middle. Example: slots 12 to 16 give 14,
 		// which is 10 degrees right.
-		float searchIndex = (firstBest + lastBest) * 0.5f;
-		targetYaw = currentYaw + (searchIndex - center) * AngleStep;
+		float middleSlot = (firstBest + lastBest) * 0.5f;
+		targetYaw = currentYaw + (middleSlot - center) * AngleStep;
 		return true;
 	}
 }
