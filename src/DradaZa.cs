@@ -352,8 +352,7 @@ namespace DradaZa
 
             // Build pieces count as road for the stamina saving only. Speed bonuses use
             // IsOnHoePath alone.
-            bool road = s_lastGroundIsPiece || IsOnHoePath(player);
-            return road;
+            return s_lastGroundIsPiece || IsOnHoePath(player);
         }
 
         // El suelo bajo el personaje es un sendero de la azada si la pintura del
